@@ -1,0 +1,8 @@
+namespace RemoteControlledFartMachine;
+
+internal static class ApplicationConfiguration {
+    public static void Initialize() {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+    }
+}
