@@ -147,11 +147,11 @@ internal sealed class MainWindow : Form {
         int index = nextSound; int version = ++playbackVersion;
         status.Text = $"Playing fart {index + 1} of 5";
         Task.Run(() => {
-            bool completed = false;
+            bool completed = false, failed = false;
             // Completion only counts if no stop or newer press changed the version while the clip
             // played.
             try { PlayOne(index, version); completed = version == Volatile.Read(ref playbackVersion); }
-            catch (Exception error) { if (version == Volatile.Read(ref playbackVersion)) ShowError(error.Message, version); }
+            catch (Exception error) { failed = true; if (version == Volatile.Read(ref playbackVersion)) ShowError(error.Message, version); }
             finally { SafeUi(() => {
                 // A stale callback must not reset busy or the status for a newer playback.
                 if (version != playbackVersion) return;
@@ -159,7 +159,8 @@ internal sealed class MainWindow : Form {
                 // 4 goes back to 0.
                 if (completed) nextSound = (index + 1) % sounds.Length;
                 busy = false;
-                status.Text = completed ? $"Fart {index + 1} finished — ready"
+                // After a failure the error that ShowError queued first stays on screen.
+                if (!failed) status.Text = completed ? $"Fart {index + 1} finished — ready"
                     : "Ready — press the orange button";
             }); }
         });
@@ -169,13 +170,14 @@ internal sealed class MainWindow : Form {
         looping = true; busy = true; int version = ++playbackVersion;
         status.Text = "Robin's Mode running — press orange button to stop";
         Task.Run(() => {
+            bool failed = false;
             // Loop mode always repeats clip index 2, the third bundled sound, until the version
             // changes.
             try { while (version == Volatile.Read(ref playbackVersion)) PlayOne(2, version); }
-            catch (Exception error) { if (version == Volatile.Read(ref playbackVersion)) ShowError(error.Message, version); }
+            catch (Exception error) { failed = true; if (version == Volatile.Read(ref playbackVersion)) ShowError(error.Message, version); }
             finally { SafeUi(() => {
                 if (version != playbackVersion) return;
-                busy = false; looping = false; status.Text = "Robin's Mode stopped"; }); }
+                busy = false; looping = false; if (!failed) status.Text = "Robin's Mode stopped"; }); }
         });
     }
 
