@@ -107,10 +107,10 @@ internal sealed class MainWindow : Form {
         int width = ClientSize.Width; int height = ClientSize.Height;
         headerPanel.SetBounds(0, 0, width, 151); headerPanel.Invalidate();
         // The picture row keeps at least 120 pixels even when the window is short.
-        int top = 163; int controlsTop = height - 104; int bottom = Math.Max(120, controlsTop - top);
+        int top = 163; int controlsTop = height - 104; int pictureHeight = Math.Max(120, controlsTop - top);
         int remoteWidth = (int)(width * 0.43);
-        remoteView.SetBounds(8, top, remoteWidth, bottom);
-        machineView.SetBounds(remoteWidth + 20, top, Math.Max(1, width - remoteWidth - 34), bottom);
+        remoteView.SetBounds(8, top, remoteWidth, pictureHeight);
+        machineView.SetBounds(remoteWidth + 20, top, Math.Max(1, width - remoteWidth - 34), pictureHeight);
         int panelWidth = Math.Min(340, remoteWidth - 24);
         modePanel.SetBounds(22, height - 94, Math.Max(150, panelWidth), 46);
         quateraToggle.Location = new(12, (modePanel.Height - quateraToggle.Height) / 2);
