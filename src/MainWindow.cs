@@ -145,7 +145,7 @@ internal sealed class MainWindow : Form {
         // Each press bumps playbackVersion so any older worker sees a mismatch and stops, and its
         // late UI callbacks are ignored.
         int index = nextSound; int version = ++playbackVersion;
-        status.Text = $"Playing fart {index + 1} of 5";
+        status.Text = $"Playing fart {index + 1} of {sounds.Length}";
         Task.Run(() => {
             bool completed = false, failed = false;
             // Completion only counts if no stop or newer press changed the version while the clip
